@@ -391,6 +391,8 @@ namespace ShootingStarDetector
             // maskFile is left null until the text box or the dialog sets it.
             srcPath = dstPath = "";
             options = new Options();
+            SrcPathText.Text = options.SrcPath;
+            DstPathText.Text = options.DstPath;
             // Minimum and Maximum are set before Value because TrackBar rejects a Value outside
             // that range.
             SensitivityTrack.Minimum = options.MinSensitivity;
@@ -604,14 +606,14 @@ namespace ShootingStarDetector
                     detector.MaskFile = maskFile;
                     detector.ResultFilePrefix = resultFilePrefix;
                     detector.Sensitivity = sensitivity;
-                    // The buttons change only after DetectStart returns. If it or any property
-                    // setter throws, the catch restores the idle button states.
-                    detector.DetectStart();
-
+                    // The buttons change before DetectStart, so a run that completes at once
+                    // restores them. If DetectStart throws, the catch restores the idle states.
                     StartButton.Enabled = false;
                     CloseButton.Enabled = false;
                     AboutButton.Enabled = false;
                     DetectCancelButton.Enabled = true;
+
+                    detector.DetectStart();
                 }
                 catch (Exception ex)
                 {

@@ -19,6 +19,8 @@ namespace ShootingStarDetector.Tests
                 options.Recursive = true;
                 options.OutputToSrcFolder = true;
                 options.ResultFilePrefix = "hit_";
+                options.SrcPath = "/photos/night";
+                options.DstPath = "/photos/stars";
                 options.Save();
 
                 using (MainForm form = new MainForm())
@@ -29,6 +31,8 @@ namespace ShootingStarDetector.Tests
                     Assert.True(((CheckBox)form.Controls["OutputToSrcPathCheck"]).Checked);
                     Assert.False(form.Controls["DstPathText"].Enabled);
                     Assert.Equal("hit_", form.Controls["ResultFilePrefixText"].Text);
+                    Assert.Equal("/photos/night", form.Controls["SrcPathText"].Text);
+                    Assert.Equal("/photos/stars", form.Controls["DstPathText"].Text);
                 }
             }
             finally
