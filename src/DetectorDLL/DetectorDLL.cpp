@@ -147,14 +147,7 @@ extern "C" int DetectDifference(const char16_t* file1, const char16_t* file2, co
             return D_NOT_DETECTED;
         }
 
-        try
-        {
-            if (!cv::imwrite(ToPath(result_file), binary))
-            {
-                return D_OUTFILE_CANNOT_OPEN;
-            }
-        }
-        catch (const cv::Exception&)
+        if (!cv::imwrite(ToPath(result_file), binary))
         {
             return D_OUTFILE_CANNOT_OPEN;
         }
