@@ -223,10 +223,14 @@ namespace ShootingStarDetector
             }
 
             // スレッド作成
-            for (int i = 0; i < threadsCount; i++)
+            // The lock keeps CheckComplete waiting until every slot holds its thread.
+            lock (this)
             {
-                threads[i] = new Thread(DetectProcess);
-                threads[i].Start();
+                for (int i = 0; i < threadsCount; i++)
+                {
+                    threads[i] = new Thread(DetectProcess);
+                    threads[i].Start();
+                }
             }
         }
 
@@ -247,11 +251,13 @@ namespace ShootingStarDetector
                 }
 
                 FileInfo srcFi = new FileInfo(checkTargetImage);
-                // The extension is cut from the frame name, so "a.JPG" becomes "a". The result is
+                // The extension is cut from the frame's path below srcPath, and folder separators
+                // become '_', so "a.JPG" becomes "a" and "sub\a.JPG" becomes "sub_a". The result is
                 // then written as dstPath\prefix + "a.png".
-                string fn = srcFi.Name.Substring(0, srcFi.Name.Length - srcFi.Extension.Length);
-                // Result names come from the later frame of each pair. Frames with the same base
-                // name in different subfolders therefore map to the same result file.
+                string fn = srcFi.FullName.Substring(0, srcFi.FullName.Length - srcFi.Extension.Length)
+                    .Substring(new DirectoryInfo(srcPath).FullName.TrimEnd(Path.DirectorySeparatorChar).Length + 1)
+                    .Replace(Path.DirectorySeparatorChar, '_');
+                // Result names come from the later frame of each pair.
                 string resultFile = dstPath + "\\" + resultFilePrefix + fn + ".png";
 
                 // Every thread receives the same opt, which is filled once in DetectStart.
@@ -353,7 +359,7 @@ namespace ShootingStarDetector
 
         /// <summary>
         /// 流れ星検出処理が終了しているかを調べ、
-        /// 処理中のスレッドが1つ以下なら処理終了とみなし、trueを返す。
+        /// 呼び出したスレッドを終了済みとして、処理中のスレッドがなくなったら処理終了とみなし、trueを返す。
         /// </summary>
         /// <returns>処理が終了したと思われるならtrue、その他ならfalse</returns>
         private bool CheckComplete()
@@ -361,20 +367,26 @@ namespace ShootingStarDetector
             int working;
             lock (this)
             {
+                // The caller's slot is cleared under the lock, so only the last thread to clear its
+                // own slot sees no working thread. A second call from the same thread finds no slot.
+                int self = Array.IndexOf(threads, Thread.CurrentThread);
+                if (self < 0)
+                {
+                    return false;
+                }
+                threads[self] = null;
+
                 working = 0;
                 foreach (Thread t in threads)
                 {
-                    if (t.ThreadState != System.Threading.ThreadState.Stopped)
+                    if (t != null && t.ThreadState != System.Threading.ThreadState.Stopped)
                     {
                         working++;
                     }
                 }
             }
 
-            // The calling thread is itself still running, so one working thread means only the
-            // caller is left. Each thread counts at its own moment, so more than one of them may
-            // see this and report completion.
-            return working <= 1;
+            return working == 0;
         }
 
         /// <summary>

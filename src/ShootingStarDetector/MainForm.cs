@@ -450,6 +450,7 @@ namespace ShootingStarDetector
                         // break after its line.
                         MessageText.Text += Environment.NewLine;
                         MessageText.Text += String.Format("ファイル {0} で流星が発見されました。", filename);
+                        MessageText.SelectionStart = MessageText.TextLength;
                         MessageText.ScrollToCaret();
                     }
                     )
@@ -582,6 +583,7 @@ namespace ShootingStarDetector
             AboutForm aboutForm = new AboutForm();
             aboutForm.SetVersion(VERSION);
             aboutForm.ShowDialog(this);
+            aboutForm.Dispose();
         }
 
         private void StartButton_Click(object sender, EventArgs e)

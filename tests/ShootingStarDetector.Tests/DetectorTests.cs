@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -69,6 +70,7 @@ namespace ShootingStarDetector.Tests
 
         /// <summary>
         /// 検出: フレームは更新日時順に前のフレームと比べられ、軌跡が現れたフレームだけが報告され、結果画像が書かれる。
+        /// サブフォルダの同じ名前のフレームの結果画像は別のファイルになる。
         /// </summary>
         [Fact]
         public void ReportsTheFrameWhereATrailAppears()
@@ -76,6 +78,8 @@ namespace ShootingStarDetector.Tests
             MakeFrame("3.jpg", null, 0);
             string hit = MakeFrame("1.jpg", g => Trail(g, Color.White), 1);
             MakeFrame("2.jpg", null, 2);
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            string subHit = MakeFrame(Path.Combine("sub", "1.jpg"), g => Trail(g, Color.White), 3);
             string results = Path.Combine(dir, "results");
             Directory.CreateDirectory(results);
 
@@ -84,12 +88,15 @@ namespace ShootingStarDetector.Tests
             detector.SrcPath = dir;
             detector.DstPath = results;
             detector.ResultFilePrefix = "star_";
+            detector.Recursive = true;
             detector.Sensitivity = 1;
             detector.DetectStart();
 
             Assert.True(complete.WaitOne(30000));
-            Assert.Equal(new[] { hit }, detected);
-            Assert.Equal(new[] { Path.Combine(results, "star_1.png") }, Directory.GetFiles(results));
+            detected.Sort(StringComparer.Ordinal);
+            Assert.Equal(new[] { hit, subHit }, detected);
+            Assert.Equal(new[] { Path.Combine(results, "star_1.png"), Path.Combine(results, "star_sub_1.png") },
+                Directory.GetFiles(results).OrderBy(f => f, StringComparer.Ordinal));
         }
 
         /// <summary>
