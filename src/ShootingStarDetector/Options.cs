@@ -33,7 +33,7 @@ namespace ShootingStarDetector {
         /// default.
         /// </summary>
         public Options() {
-            recursive = false;
+            recursive = DEFAULT_RECURSIVE;
             sensitivity = DEFAULT_SENSITIVITY;
             srcPath = "";
             dstPath = "";
