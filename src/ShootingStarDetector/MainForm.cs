@@ -665,9 +665,7 @@ namespace ShootingStarDetector
 
         private void SensitivityTrack_Scroll(object sender, EventArgs e)
         {
-            // This handler is only wired to SensitivityTrack, so the cast holds.
-            TrackBar trackBar = (TrackBar)sender;
-            sensitivity = trackBar.Value;
+            sensitivity = SensitivityTrack.Value;
         }
 
         private void HelpButton_Click(object sender, EventArgs e)
