@@ -17,7 +17,7 @@ namespace ShootingStarDetector
     class Detector
     {
         /// <summary>
-        /// decetDifferenceの返り値が流れ星が存在しないを表すとき
+        /// detectDifferenceの返り値が流れ星が存在しないを表すとき
         /// </summary>
         private const int D_NOT_DETECTED = 0;
 
@@ -487,7 +487,7 @@ namespace ShootingStarDetector
 
         /// <summary>
         /// 次の調査対象ファイル、検査対象ファイルを、imageFilesから取得する。
-        /// DetecterProcessから呼び出して、調査対象ファイルがなくなったら処理終了、という方法をとる。
+        /// DetectProcessから呼び出して、調査対象ファイルがなくなったら処理終了、という方法をとる。
         /// これは、このメソッドが、調査対象・検査対象ファイルが、もうないと判断することと、
         /// 処理が終了したと判断することが全く等しいため実現できる。
         /// これにより、スレッド間で通信する変数などを減らす効果がある。
